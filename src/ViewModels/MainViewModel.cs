@@ -50,6 +50,7 @@ namespace VelnoVel.Launcher.ViewModels
 
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(PlayCommand))]
+        [NotifyCanExecuteChangedFor(nameof(FullCheckCommand))]
         [NotifyPropertyChangedFor(nameof(CanPlay))]
         private LauncherState _currentState;
 
@@ -222,7 +223,7 @@ namespace VelnoVel.Launcher.ViewModels
 
         private bool CanExecutePlay() => CurrentState == LauncherState.Ready && !IsBusy;
 
-        [RelayCommand(CanExecute = nameof(CanExecuteFullCheck))]
+        [RelayCommand(CanExecute = nameof(CanExecuteFullCheck), AllowConcurrentExecutions = true)]
         private async Task FullCheckAsync()
         {
             // Toggle: if currently updating, cancel the operation
