@@ -1,0 +1,4 @@
+@echo off
+rem Stand-in for the game, so that Play has something to start. Not the real game.
+echo The game of the Main server started (stand-in).
+pause
