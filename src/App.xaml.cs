@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VelnoVel.Launcher;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace VelnoVel.Launcher.Services;
+
+/// <summary>Texts from Languages/{code}.json beside the app, with English as the fallback.</summary>
+public class LocalizationService
+{
+    public static readonly (string, string, string)[] SupportedLanguages =
+    {
+        ("en", "EN", "English"),
+        ("de", "DE", "Deutsch")
+    };
+
+    private Dictionary<string, string> _english = new();
+    private Dictionary<string, string> _strings = new();
+
+    public string this[string key] =>
+        _strings.TryGetValue(key, out var text) || _english.TryGetValue(key, out text) ? text : key;
+
+    public void LoadLanguage(string code)
+    {
+        _english = ReadLanguageFile("en");
+        _strings = SupportedLanguages.Any(l => l.Item1 == code) ? ReadLanguageFile(code) : _english;
+    }
+
+    public string GetString(string key, params object[] args) => string.Format(this[key], args);
+
+    private static Dictionary<string, string> ReadLanguageFile(string code)
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "Languages", $"{code}.json");
+        return File.Exists(path)
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new()
+            : new();
+    }
+}
