@@ -15,7 +15,7 @@ public class LocalizationService
         ("de", "DE", "Deutsch")
     };
 
-    private Dictionary<string, string> _english = new();
+    private readonly Dictionary<string, string> _english = ReadLanguageFile("en");
     private Dictionary<string, string> _strings = new();
 
     public string this[string key] =>
@@ -23,7 +23,6 @@ public class LocalizationService
 
     public void LoadLanguage(string code)
     {
-        _english = ReadLanguageFile("en");
         _strings = SupportedLanguages.Any(l => l.Item1 == code) ? ReadLanguageFile(code) : _english;
     }
 

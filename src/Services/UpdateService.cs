@@ -19,7 +19,7 @@ namespace VelnoVel.Launcher.Services;
 public class UpdateService
 {
     // The downloaded launcher waits under this name beside the running one until ApplySelfUpdate.
-    private const string SelfUpdateFileName = "VelnoVel.Launcher.update";
+    private static string SelfUpdatePath => Path.Combine(AppContext.BaseDirectory, "VelnoVel.Launcher.update");
 
     private static readonly HttpClient Http = new();
 
@@ -104,9 +104,8 @@ public class UpdateService
         {
             if (await MatchesAsync(Environment.ProcessPath!, info.Hash))
                 return false;
-            var updatePath = Path.Combine(AppContext.BaseDirectory, SelfUpdateFileName);
-            await DownloadAsync(new Uri(info.Url), updatePath, 0, CancellationToken.None);
-            return await MatchesAsync(updatePath, info.Hash);
+            await DownloadAsync(new Uri(info.Url), SelfUpdatePath, 0, CancellationToken.None);
+            return await MatchesAsync(SelfUpdatePath, info.Hash);
         }
         catch (Exception)
         {
@@ -122,14 +121,13 @@ public class UpdateService
     public static void ApplySelfUpdate()
     {
         var launcherPath = Environment.ProcessPath!;
-        var updatePath = Path.Combine(AppContext.BaseDirectory, SelfUpdateFileName);
         var processId = Environment.ProcessId;
         var scriptPath = Path.Combine(Path.GetTempPath(), "VelnoVel.Launcher.update.cmd");
         File.WriteAllText(scriptPath,
             "@echo off\r\n" +
             ":wait\r\n" +
             $"tasklist /FI \"PID eq {processId}\" | find \" {processId} \" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n" +
-            $"move /y \"{updatePath}\" \"{launcherPath}\" >nul\r\n" +
+            $"move /y \"{SelfUpdatePath}\" \"{launcherPath}\" >nul\r\n" +
             $"start \"\" \"{launcherPath}\"\r\n");
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"\"{scriptPath}\"\"")
         {

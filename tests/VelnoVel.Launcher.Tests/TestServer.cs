@@ -30,9 +30,11 @@ public sealed class TestServer : IDisposable
 
     public static string Md5(string text) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text)));
 
-    public void Write(string path, string text)
+    public void Write(string path, string text) => WriteFile(Root, path, text);
+
+    public static void WriteFile(string folder, string path, string text)
     {
-        var fullPath = Path.Combine(Root, path);
+        var fullPath = Path.Combine(folder, path);
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
         File.WriteAllText(fullPath, text);
     }

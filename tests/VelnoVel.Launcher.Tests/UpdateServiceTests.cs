@@ -18,12 +18,7 @@ public sealed class UpdateServiceTests : IDisposable
 
     public void Dispose() => _server.Dispose();
 
-    private void WriteLocal(string path, string text)
-    {
-        var fullPath = Path.Combine(_installPath, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
-        File.WriteAllText(fullPath, text);
-    }
+    private void WriteLocal(string path, string text) => TestServer.WriteFile(_installPath, path, text);
 
     private async Task<FilesData> ServeManifestAsync(params (string Path, string Text, bool Critical)[] files)
     {
