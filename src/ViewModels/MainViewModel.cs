@@ -202,9 +202,11 @@ namespace VelnoVel.Launcher.ViewModels
                 StatusMessage = _localizationService["errorLoadingServers"];
             }
 
-            // Auto-verify critical files after servers are loaded
+            // Auto-verify critical files after servers are loaded, once no other check or
+            // download is running
             if (SelectedServer != null)
             {
+                while (IsBusy) await Task.Delay(500);
                 await AutoCheckCriticalFilesAsync();
             }
         }
@@ -283,9 +285,11 @@ namespace VelnoVel.Launcher.ViewModels
                     await Task.Delay(500); // Small delay to let UI update
                     // The check runs on the UI thread because it sets bound properties. Awaiting
                     // InvokeAsync with an async lambda only waits until the lambda reaches its
-                    // first await, not until the whole check finishes.
+                    // first await, not until the whole check finishes. It waits for a running
+                    // check or download to end, so the two never overlap.
                     await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                     {
+                        while (IsBusy) await Task.Delay(500);
                         await AutoCheckCriticalFilesAsync();
                     });
                 });
@@ -396,6 +400,8 @@ namespace VelnoVel.Launcher.ViewModels
         private async Task PerformFullCheckAsync()
         {
             if (SelectedServer == null) return;
+            // The run keeps the server it started with, even if another is selected meanwhile.
+            var server = SelectedServer;
 
             IsBusy = true;
             CurrentState = LauncherState.Updating;
@@ -406,7 +412,7 @@ namespace VelnoVel.Launcher.ViewModels
             try
             {
                 StatusMessage = _localizationService["downloadingManifest"];
-                var filesData = await _updateService.GetFilesDataAsync(SelectedServer.FilesXmlUrl);
+                var filesData = await _updateService.GetFilesDataAsync(server.FilesXmlUrl);
 
                 if (filesData == null)
                 {
@@ -415,7 +421,7 @@ namespace VelnoVel.Launcher.ViewModels
                     return;
                 }
 
-                var installPath = _settingsService.GetServerInstallPath(SelectedServer);
+                var installPath = _settingsService.GetServerInstallPath(server);
                 // Unlike the critical check, a full check creates the folder so a first install
                 // can download into it.
                 Directory.CreateDirectory(installPath);
