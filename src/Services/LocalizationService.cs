@@ -9,7 +9,7 @@ namespace VelnoVel.Launcher.Services;
 /// <summary>Texts from Languages/{code}.json beside the app, with English as the fallback.</summary>
 public class LocalizationService
 {
-    public static readonly (string, string, string)[] SupportedLanguages =
+    public static readonly (string Code, string DisplayCode, string Name)[] SupportedLanguages =
     {
         ("en", "EN", "English"),
         ("de", "DE", "Deutsch")
@@ -23,7 +23,7 @@ public class LocalizationService
 
     public void LoadLanguage(string code)
     {
-        _strings = SupportedLanguages.Any(l => l.Item1 == code) ? ReadLanguageFile(code) : _english;
+        _strings = SupportedLanguages.Any(l => l.Code == code) ? ReadLanguageFile(code) : _english;
     }
 
     public string GetString(string key, params object[] args) => string.Format(this[key], args);

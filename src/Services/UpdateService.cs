@@ -25,8 +25,8 @@ public class UpdateService
 
     // Status texts name the file and how far the check is, in no language.
     public event EventHandler<string>? StatusChanged;
-    // (overall percent, current file percent), each 0 to 100.
-    public event EventHandler<(int, int)>? ProgressChanged;
+    // Overall and current file percent, each 0 to 100.
+    public event EventHandler<(int Overall, int File)>? ProgressChanged;
 
     public async Task<FilesData?> GetFilesDataAsync(string url)
     {

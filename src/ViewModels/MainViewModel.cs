@@ -94,13 +94,13 @@ namespace VelnoVel.Launcher.ViewModels
             _updateService.StatusChanged += (_, status) => StatusMessage = status;
             _updateService.ProgressChanged += (_, progress) =>
             {
-                OverallProgress = progress.Item1;
-                FileProgress = progress.Item2;
+                OverallProgress = progress.Overall;
+                FileProgress = progress.File;
             };
 
             Servers = new ObservableCollection<ServerInfo>();
             AvailableLanguages = new ObservableCollection<LanguageItem>(
-                LocalizationService.SupportedLanguages.Select(l => new LanguageItem { Code = l.Item1, DisplayCode = l.Item2, Name = l.Item3 })
+                LocalizationService.SupportedLanguages.Select(l => new LanguageItem { Code = l.Code, DisplayCode = l.DisplayCode, Name = l.Name })
             );
 
             var savedLang = _settingsService.Preferences.Language ?? "en";

@@ -48,7 +48,7 @@ public class LocalizationServiceTests
     {
         var english = ReadKeys("en");
         foreach (var language in LocalizationService.SupportedLanguages)
-            Assert.Equal(english, ReadKeys(language.Item1));
+            Assert.Equal(english, ReadKeys(language.Code));
     }
 
     private static SortedSet<string> ReadKeys(string code) =>

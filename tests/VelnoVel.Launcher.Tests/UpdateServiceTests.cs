@@ -59,13 +59,13 @@ public sealed class UpdateServiceTests : IDisposable
     {
         var filesData = await ServeManifestAsync(("bin/Game.exe", "game", true), ("data/maps/map01.dat", "map", false));
         WriteLocal("bin/Game.exe", "old");
-        var progress = new List<(int, int)>();
+        var progress = new List<(int Overall, int File)>();
         _updates.ProgressChanged += (_, p) => progress.Add(p);
 
         Assert.True(await _updates.FullCheckAndUpdateAsync(filesData, _installPath, CancellationToken.None));
         Assert.Equal("map", File.ReadAllText(Path.Combine(_installPath, "data", "maps", "map01.dat")));
         Assert.Empty(await _updates.GetCriticalFilesToUpdateAsync(filesData, _installPath));
-        Assert.Equal(100, progress[^1].Item1);
+        Assert.Equal(100, progress[^1].Overall);
 
         filesData.Files.Add(new GameFile { Path = "data/bad.dat", Hash = TestServer.Md5("good") });
         _server.Write("game/data/bad.dat", "bad");
